@@ -117,7 +117,7 @@ namespace HID_App
 					}
 					else
 					{
-						iSN[i] = 0x00;
+						iSN[(i + 1) * 2] = 0x00;
 					}
 				}
 				len = 14 - len;
