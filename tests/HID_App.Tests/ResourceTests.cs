@@ -56,7 +56,7 @@ namespace HID_App.Tests
 			return string.Join(" ", Regex.Matches(text, "\\{\\d+:\\w+\\}|\\n|\\t").Select(m => m.Value));
 		}
 
-		internal static string RepoRoot()
+		static string RepoRoot()
 		{
 			string dir = System.AppContext.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(dir, "src")))
