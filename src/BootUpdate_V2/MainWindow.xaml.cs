@@ -74,6 +74,7 @@ namespace HID_App
 
 		bool fileLoadFlag = false;
 		bool isUserDeviceWELNETIX = false;
+		bool enterBootModeFlag = false;
 
 		uint codeChecksum = 0;
 		uint codeChecksum32Bit = 0;
@@ -117,7 +118,7 @@ namespace HID_App
 					}
 					else
 					{
-						iSN[(i + 1) * 2] = 0x00;
+						iSN[(i + 1) * 2] = (byte)'0';
 					}
 				}
 				len = 14 - len;
@@ -298,9 +299,11 @@ namespace HID_App
 							//防止更新中出现未知设备
 							continue;
 						}
-						if (USBDev.OpenUSB(vp.ProductName))
+						//另开句柄识别设备，USBDev保持在已打开的设备上
+						ExternDevice.USBDevice usbProbe = new ExternDevice.USBDevice();
+						if (usbProbe.OpenUSB(vp.ProductName))
 						{
-							if (USBDev.GetVIDPID_HidDeviceOfWELNETIX() == 0)
+							if (usbProbe.GetVIDPID_HidDeviceOfWELNETIX() == 0)
 							{
 								vptmp = vp;
 								usbDevNumTemp++;
@@ -317,6 +320,7 @@ namespace HID_App
 						{
 							usbDevNum--;
 						}
+						usbProbe.CloseUSB();
 					}
 				}
 			}
@@ -366,7 +370,7 @@ namespace HID_App
 					DeviceOpenA0FullSpeed();
 					return;
 				}
-				else if (isUserDeviceWELNETIX == true)
+				else if (isUserDeviceWELNETIX == true && enterBootModeFlag == false)
 				{
 					WriteFilePackSize = 64;
 					DeviceOpenEnterBootMode();
@@ -2114,7 +2118,7 @@ namespace HID_App
 						updateCodeThread.Start();
 						while (true)
 						{
-							if (threadEnd == true)
+							if (threadEnd == true && updateCodeThread.IsAlive == false)
 							{
 								break;
 							}
@@ -2152,7 +2156,7 @@ namespace HID_App
 					updateSnThread.Start();
 					while (true)
 					{
-						if (threadEnd == true)
+						if (threadEnd == true && updateSnThread.IsAlive == false)
 						{
 							break;
 						}
@@ -2257,8 +2261,7 @@ namespace HID_App
 				TextBox_Display.Text += (MsgResourceGet("tip6", "PID/VID/序列号更新中...") + "\n");
 				TextBox_Display.ScrollToEnd();
 				Thread.Sleep(USBCOMMANDWAIT);
-				USBDev.ReadUSB(HidReportIn, 64, USBCOMMANDTIMEOUT);
-				if (HidReportIn[9] == 0)
+				if (USBDev.ReadUSB(HidReportIn, 64, USBCOMMANDTIMEOUT) != 0 && HidReportIn[9] == 0)
 				{
 					TextBox_Display.Text += (MsgResourceGet("tip7", "更新完毕，重新插拔") + "\n");
 					TextBox_Display.ScrollToEnd();
@@ -2879,7 +2882,9 @@ namespace HID_App
 			TextBox_Display.ScrollToEnd();
 
 			DelayMS(USBCOMMANDTIMEOUT);
+			enterBootModeFlag = true;
 			UsbDeviceOpen();
+			enterBootModeFlag = false;
 		}
 
 		private void CheckBoxSNEn_Click(object sender, RoutedEventArgs e)
