@@ -26,7 +26,7 @@ namespace HID_App.Tests
 		public void EveryMessageHasEnglishTextWithItsDefaultsPlaceholders()
 		{
 			ResourceManager messages = new ResourceManager("HID_App.text_res.MSG_Language", App);
-			string source = File.ReadAllText(Path.Combine(RepoRoot(), "src", "BootUpdate_V2", "MainWindow.xaml.cs"));
+			string source = File.ReadAllText(Path.Combine(RepoRoot(), "src", "MainWindow.xaml.cs"));
 			MatchCollection calls = Regex.Matches(source, "MsgResourceGet\\(\"(\\w+)\", \"([^\"]*)\"\\)");
 			Assert.Equal(48, calls.Select(c => c.Groups[1].Value).Distinct().Count());
 			foreach (Match call in calls)
