@@ -301,7 +301,7 @@ namespace HID_App
 						}
 						//另开句柄识别设备，USBDev保持在已打开的设备上
 						ExternDevice.USBDevice usbProbe = new ExternDevice.USBDevice();
-						if (usbProbe.OpenUSB(vp.ProductName))
+						if (usbProbe.OpenUSB(vp.DevicePath))
 						{
 							if (usbProbe.GetVIDPID_HidDeviceOfWELNETIX() == 0)
 							{
@@ -350,7 +350,7 @@ namespace HID_App
 					else if (bStateCheckBoxCodeEn == true)
 						TextBox_Display.Text = (String.Format(MsgResourceGet("upgradeInfo3", "软件升级\n成功数量：{0:d5}\n失败数量：{1:d5}") + "\n", countOK, countError));
 				}
-				if (USBDev.OpenUSB(vptmp.ProductName) == false)
+				if (USBDev.OpenUSB(vptmp.DevicePath) == false)
 				{
 					UsbDeviceOpenFlag = false;
 					TextBox_Display.Text += (MsgResourceGet("tip2", "无法打开设备") + "\n");
@@ -1795,15 +1795,15 @@ namespace HID_App
 				UserCodeInfoNew[3] = (byte)(checkSum >> 24);
 				codeInfoLen = codeInfoLen + 28;
 
-				int codeInfoLenLock = codeInfoLen;
+				int codeInfoLenLeft = codeInfoLen;
 				int tempLen = writeFilePackLen - 5;
 
 				int sendUsbLen = 4;
-				while (codeInfoLenLock > 0)
+				while (codeInfoLenLeft > 0)
 				{
-					if (codeInfoLenLock <= tempLen)
+					if (codeInfoLenLeft <= tempLen)
 					{
-						tempLen = codeInfoLenLock;
+						tempLen = codeInfoLenLeft;
 					}
 					HidOutData[1] = (byte)(tempLen & 0xFF);
 					HidOutData[2] = (byte)((tempLen >> 8) & 0xFF);
@@ -1822,7 +1822,7 @@ namespace HID_App
 							curWritePoint += tempLen;
 							sendUsbLen += tempLen;
 							offset += tempLen;
-							codeInfoLenLock -= tempLen;
+							codeInfoLenLeft -= tempLen;
 						}
 						else
 						{
@@ -1948,8 +1948,8 @@ namespace HID_App
 			byte memoryPos = data[pos];		//Boot Memory Type Pos
 			pos += 1;
 
-			ushort[] newType = new ushort[1];
-			Buffer.BlockCopy(data, pos, newType, 0, 2);
+			ushort[] codeOtherInfoLen = new ushort[1];
+			Buffer.BlockCopy(data, pos, codeOtherInfoLen, 0, 2);
 
 			pos += 2;
 
@@ -1985,10 +1985,10 @@ namespace HID_App
 			}
 
 			string codeOtherInfoString = null;
-			if (newType[0] > 0 && newType[0] <= 224)
+			if (codeOtherInfoLen[0] > 0 && codeOtherInfoLen[0] <= 224)
 			{
-				byte[] codeOtherInfo = new byte[newType[0]];
-				System.Buffer.BlockCopy(data, pos, codeOtherInfo, 0, newType[0]);
+				byte[] codeOtherInfo = new byte[codeOtherInfoLen[0]];
+				System.Buffer.BlockCopy(data, pos, codeOtherInfo, 0, codeOtherInfoLen[0]);
 				codeOtherInfoString = System.Text.Encoding.UTF8.GetString(codeOtherInfo).Trim("\0".ToCharArray());
 			}
 
@@ -2327,22 +2327,22 @@ namespace HID_App
 					Buffer.BlockCopy(loadDataTemp, 0, LoadData, 0, loadDataTemp.Length);
 
 					//打开xml
-					BootConfig bootConfg = new BootConfig();
+					BootConfig bootConfig = new BootConfig();
 					object usrConfig = null;
 					string xmlName = codeFilePath.Substring(0, codeFilePath.Length - 3) + "xml";
 
 					//xml -> struct bootConfig
 					if (ComnFunc.LoadXML(ref usrConfig, typeof(BootConfig), xmlName))
 					{
-						bootConfg = (BootConfig)usrConfig;
+						bootConfig = (BootConfig)usrConfig;
 						//xmlInfoText   0地址；1IO口，2IO口索引；3内存，4内存值；5文件长度；6文件位域；7文件32位域
 						string[] xmlInfoText = new string[8];
 
 						//1取xmlInfoText第一项，取文件头0地址
 
-						if (bootConfg.CodeAddress != null)
+						if (bootConfig.CodeAddress != null)
 						{
-							string[] substr = bootConfg.CodeAddress.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+							string[] substr = bootConfig.CodeAddress.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							if (substr.Length != 1)
 							{
 								TextBox_Display.Text += (MsgResourceGet("tip9", "启动配置文件打开失败!") + "\n");
@@ -2359,14 +2359,14 @@ namespace HID_App
 							xmlInfoText[0] = String.Format("00008000");
 						}
 
-						if (bootConfg.IOInfo == null)
+						if (bootConfig.IOInfo == null)
 						{
 							xmlInfoText[1] = null;
 							xmlInfoText[2] = null;
 						}
 						else
 						{
-							string[] substr = bootConfg.IOInfo.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+							string[] substr = bootConfig.IOInfo.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							if (substr.Length != 2)
 							{
 								if (substr.Length == 0)
@@ -2388,14 +2388,14 @@ namespace HID_App
 							}
 						}
 
-						if (bootConfg.MemoryInfo == null)
+						if (bootConfig.MemoryInfo == null)
 						{
 							xmlInfoText[3] = null;
 							xmlInfoText[4] = null;
 						}
 						else
 						{
-							string[] substr = bootConfg.MemoryInfo.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+							string[] substr = bootConfig.MemoryInfo.Split(new char[] { '[', ']', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							if (substr.Length != 2)
 							{
 								if (substr.Length == 0)
@@ -2555,12 +2555,12 @@ namespace HID_App
 			}
 
 
-			uint sn;
+			uint snAddr;
 			if (textBox.Name == "TextBoxSNAddr")
 			{
-				if (UInt32.TryParse(textBox.Text, NumberStyles.HexNumber, null, out sn))
+				if (UInt32.TryParse(textBox.Text, NumberStyles.HexNumber, null, out snAddr))
 				{
-					SNAddressNew = sn;
+					SNAddressNew = snAddr;
 
 				}
 				else
@@ -2629,7 +2629,7 @@ namespace HID_App
 						usbDevNum--;
 					}
 				}
-				if (usbDevNum == 1 && USBDev.OpenUSB(vptmp.ProductName) == true)
+				if (usbDevNum == 1 && USBDev.OpenUSB(vptmp.DevicePath) == true)
 				{
 					_ = TreeViewUsbItem.AllUsbDevices;
 					List<UsbNodeConnectionInformation> info = TreeViewUsbItem.GlobalList;
@@ -2673,7 +2673,7 @@ namespace HID_App
 				//LoadData保存了实际的数据
 				byte[] loadDataAll = new byte[32 * 1024 + loadDataTemp.Length];
 				byte[] loadDataAllHS = new byte[32 * 1024 + loadDataTemp.Length];
-				string codeFileName = TextBoxFileName.Text;
+				string codeFilePath = TextBoxFileName.Text;
 				System.Buffer.BlockCopy(bootBin, 0, loadDataAll, 0, bootBin.Length);
 				if (icType < 2)
 				{
@@ -2706,22 +2706,22 @@ namespace HID_App
 
 				if (icType < 2)
 				{
-					string newSaveFileP5Base = codeFileName.Substring(0, codeFileName.Length - 4) + "_WithBootFS.bin";
-					string newSaveFilenamep5Base = newSaveFileP5Base.Substring(newSaveFileP5Base.LastIndexOf("\\") + 1, newSaveFileP5Base.Length - (newSaveFileP5Base.LastIndexOf("\\")) - 1);
-					string newSaveFileRev101 = codeFileName.Substring(0, codeFileName.Length - 4) + "_WithBootHS.bin";
-					string newSaveFilenamerev101 = newSaveFileRev101.Substring(newSaveFileRev101.LastIndexOf("\\") + 1, newSaveFileRev101.Length - (newSaveFileRev101.LastIndexOf("\\")) - 1);
+					string newSaveFileFS = codeFilePath.Substring(0, codeFilePath.Length - 4) + "_WithBootFS.bin";
+					string newSaveFileNameFS = newSaveFileFS.Substring(newSaveFileFS.LastIndexOf("\\") + 1, newSaveFileFS.Length - (newSaveFileFS.LastIndexOf("\\")) - 1);
+					string newSaveFileHS = codeFilePath.Substring(0, codeFilePath.Length - 4) + "_WithBootHS.bin";
+					string newSaveFileNameHS = newSaveFileHS.Substring(newSaveFileHS.LastIndexOf("\\") + 1, newSaveFileHS.Length - (newSaveFileHS.LastIndexOf("\\")) - 1);
 
-					ComnFunc.SaveBinFile(loadDataAll, newSaveFileP5Base);
-					ComnFunc.SaveBinFile(loadDataAllHS, newSaveFileRev101);
-					TextBox_Display.Text += (String.Format(MsgResourceGet("tip14", "完整BIN已生成：\n支持全速USB升级——{0:s}\n支持高速USB升级——{1:s}") + "\n", newSaveFilenamep5Base, newSaveFilenamerev101));
+					ComnFunc.SaveBinFile(loadDataAll, newSaveFileFS);
+					ComnFunc.SaveBinFile(loadDataAllHS, newSaveFileHS);
+					TextBox_Display.Text += (String.Format(MsgResourceGet("tip14", "完整BIN已生成：\n支持全速USB升级——{0:s}\n支持高速USB升级——{1:s}") + "\n", newSaveFileNameFS, newSaveFileNameHS));
 					TextBox_Display.ScrollToEnd();
 				}
 				else if (icType == 2)
 				{
-					string newSaveFileP5Base = codeFileName.Substring(0, codeFileName.Length - 4) + "_WithBootFS.bin";
-					string newSaveFilenamep5Base = newSaveFileP5Base.Substring(newSaveFileP5Base.LastIndexOf("\\") + 1, newSaveFileP5Base.Length - (newSaveFileP5Base.LastIndexOf("\\")) - 1);
-					ComnFunc.SaveBinFile(loadDataAll, newSaveFileP5Base);
-					TextBox_Display.Text += (String.Format(MsgResourceGet("tip15", "完整BIN已生成：\n支持全速USB升级——{0:s}") + "\n", newSaveFilenamep5Base));
+					string newSaveFileFS = codeFilePath.Substring(0, codeFilePath.Length - 4) + "_WithBootFS.bin";
+					string newSaveFileNameFS = newSaveFileFS.Substring(newSaveFileFS.LastIndexOf("\\") + 1, newSaveFileFS.Length - (newSaveFileFS.LastIndexOf("\\")) - 1);
+					ComnFunc.SaveBinFile(loadDataAll, newSaveFileFS);
+					TextBox_Display.Text += (String.Format(MsgResourceGet("tip15", "完整BIN已生成：\n支持全速USB升级——{0:s}") + "\n", newSaveFileNameFS));
 					TextBox_Display.ScrollToEnd();
 				}
 			}
