@@ -547,7 +547,6 @@ namespace HID_App
 			System.Threading.Thread.Sleep(30);
 			//1.序列号数据
 			int offset = 0;
-			offset = 0;
 			totalLen = iSN.Length - 4;
 			int sendLen = iSN.Length - 4;
 			HidOutData[1] = (byte)(sendLen & 0xFF);
@@ -622,7 +621,6 @@ namespace HID_App
 			//序列号反过来发一份
 
 			//1.序列号数据
-			offset = 0;
 			offset = 0;
 			totalLen = 0x04;
 			sendLen = 0x04;
@@ -753,7 +751,6 @@ namespace HID_App
 			System.Threading.Thread.Sleep(30);
 			//1.序列号数据
 			int offset = 0;
-			offset = 0;
 			totalLen = iSN.Length - 4;
 			int sendLen = iSN.Length - 4;
 			HidOutData[1] = (byte)(sendLen & 0xFF);
@@ -828,7 +825,6 @@ namespace HID_App
 			//序列号反过来发一份
 
 			//1.序列号数据
-			offset = 0;
 			offset = 0;
 			totalLen = 0x04;
 			sendLen = 0x04;
@@ -1980,7 +1976,7 @@ namespace HID_App
 					codeInfoString = String.Format(MsgResourceGet("tip19", "P1.{0:d}=={1:d} 或 Mem32(0x{2:X8})==0x{3:X8}"), memoryPos, (memoryType >> 4) & 0x1, binMemory[0], binMemory[1]);
 					break;
 				default:
-					codeInfoString = String.Format(MsgResourceGet("tip21", "无法进入BootUpdate模式"));
+					codeInfoString = MsgResourceGet("tip21", "无法进入BootUpdate模式");
 					break;
 			}
 
@@ -2209,7 +2205,7 @@ namespace HID_App
 		private void ButtonStop_Click(object sender, RoutedEventArgs e)
 		{
 			SaveLog();
-					countOK = 0;
+			countOK = 0;
 			countError = 0;
 			countOKSN = 0;
 			countErrorSN = 0;
@@ -2327,7 +2323,7 @@ namespace HID_App
 					Buffer.BlockCopy(loadDataTemp, 0, LoadData, 0, loadDataTemp.Length);
 
 					//打开xml
-					BootConfig bootConfig = new BootConfig();
+					BootConfig bootConfig;
 					object usrConfig = null;
 					string xmlName = codeFilePath.Substring(0, codeFilePath.Length - 3) + "xml";
 
@@ -2356,7 +2352,7 @@ namespace HID_App
 						}
 						else
 						{
-							xmlInfoText[0] = String.Format("00008000");
+							xmlInfoText[0] = "00008000";
 						}
 
 						if (bootConfig.IOInfo == null)
@@ -2434,7 +2430,7 @@ namespace HID_App
 							//把存储的Cmd头信息转换为代码信息
 							UserInfoDecode(UserCodeInfoNew, 4, ref xmlInfoTextJudge);
 
-							TextBox_Display.Text += ((String.Format(MsgResourceGet("fileInfo1", "更新文件打开，文件信息如下：")) + "\n"));
+							TextBox_Display.Text += (MsgResourceGet("fileInfo1", "更新文件打开，文件信息如下：") + "\n");
 							TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo2", "用户代码地址：\t{0:s}") + "\n", xmlInfoTextJudge[0]));
 							TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo3", "用户代码长度：\t{0:s}") + "\n", xmlInfoTextJudge[1]));
 							TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo4", "校验和(32位)：\t{0:s}") + "\n", xmlInfoTextJudge[2]));
@@ -2491,7 +2487,7 @@ namespace HID_App
 				HidOutCmd[2] = 0x07;
 
 				USBDev.WriteUSB(HidOutCmd, WriteFilePackSize, USBCOMMANDTIMEOUT);
-				DelayMS(1);
+				DelayMS(USBCOMMANDSLEEP);
 				UsbDeviceOpenFlag = false;
 				TextBox_Display.Text += (MsgResourceGet("tip12", "设备重启") + "\n");
 				TextBox_Display.ScrollToEnd();
@@ -2637,10 +2633,9 @@ namespace HID_App
 					string sSN = "";
 					foreach (UsbNodeConnectionInformation uci in info)
 					{
-						UsbNodeConnectionInformation v = uci;
-						if (v.DeviceDescriptor.idProduct == UsbPidOld && v.DeviceDescriptor.idVendor == UsbVidOld)
+						if (uci.DeviceDescriptor.idProduct == UsbPidOld && uci.DeviceDescriptor.idVendor == UsbVidOld)
 						{
-							sSN = v.DeviceDescriptor.Product;
+							sSN = uci.DeviceDescriptor.Product;
 						}
 					}
 					HidReportOut[0] = 0x11;
@@ -2648,7 +2643,7 @@ namespace HID_App
 					while (cnt-- != 0)
 					{
 						USBDev.WriteUSB(HidReportOut, 64, USBCOMMANDTIMEOUT);
-						Thread.Sleep(1);
+						Thread.Sleep(USBCOMMANDSLEEP);
 						USBDev.ReadUSB(HidReportIn, 64, USBCOMMANDTIMEOUT);
 					}
 					TextBox_Display.Text += (String.Format(MsgResourceGet("tip18", "设备已打开\n当前序列号：{0:s}") + "\n", sSN));
@@ -2666,7 +2661,7 @@ namespace HID_App
 
 		private void ButtonFileCreate_Click(object sender, RoutedEventArgs e)
 		{
-			if ((fileLoadFlag == true))
+			if (fileLoadFlag == true)
 			{
 				infoData = System.Text.Encoding.UTF8.GetBytes(TextBoxVerInfo.Text);
 				tbString = TextBox_Display.Text;
@@ -2760,7 +2755,7 @@ namespace HID_App
 				{
 					string[] xmlInfoText = null;
 					UserInfoDecode(HidIn, 7, ref xmlInfoText);
-					TextBox_Display.Text += ((String.Format(MsgResourceGet("fileInfo1", "设备打开，用户软件信息如下：")) + "\n"));
+					TextBox_Display.Text += (MsgResourceGet("fileInfo1", "设备打开，用户软件信息如下：") + "\n");
 					TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo2", "用户代码地址：\t{0:s}") + "\n", xmlInfoText[0]));
 					TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo3", "用户代码长度：\t{0:s}") + "\n", xmlInfoText[1]));
 					TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo4", "校验和(32位)：\t{0:s}") + "\n", xmlInfoText[2]));
@@ -2773,7 +2768,7 @@ namespace HID_App
 				}
 				else
 				{
-					TextBox_Display.Text += ((String.Format(MsgResourceGet("tip16", "设备打开\n当前芯片无用户软件")) + "\n"));
+					TextBox_Display.Text += (MsgResourceGet("tip16", "设备打开\n当前芯片无用户软件") + "\n");
 					TextBox_Display.ScrollToEnd();
 					UsbDeviceOpenFlag = true;
 				}
@@ -2837,7 +2832,7 @@ namespace HID_App
 			{
 				string[] xmlInfoText = null;
 				UserInfoDecode(readFlash, 4, ref xmlInfoText);
-				TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo1", "设备打开，用户软件信息如下：") + "\n"));
+				TextBox_Display.Text += (MsgResourceGet("fileInfo1", "设备打开，用户软件信息如下：") + "\n");
 				TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo2", "用户代码地址：\t{0:s}") + "\n", xmlInfoText[0]));
 				TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo3", "用户代码长度：\t{0:s}") + "\n", xmlInfoText[1]));
 				TextBox_Display.Text += (String.Format(MsgResourceGet("fileInfo4", "校验和(32位)：\t{0:s}") + "\n", xmlInfoText[2]));
@@ -2850,7 +2845,7 @@ namespace HID_App
 			}
 			else
 			{
-				TextBox_Display.Text += (String.Format(MsgResourceGet("tip16", "设备打开\n当前芯片无用户软件") + "\n"));
+				TextBox_Display.Text += (MsgResourceGet("tip16", "设备打开\n当前芯片无用户软件") + "\n");
 				TextBox_Display.ScrollToEnd();
 				UsbDeviceOpenFlag = true;
 			}
