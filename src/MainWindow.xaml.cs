@@ -270,7 +270,7 @@ namespace HID_App
 			HidD_GetHidGuid(ref HidGuid);
 			System.Collections.Generic.List<ExternDevice.HIDD_VIDPID> myDeviceDetected = USBDev.GetDeviceVidPid(WinClassGuid, HidGuid);
 
-			int usbDevNum = 0, usbDevNumTemp = 0;
+			int usbDevNum = 0;
 			isUserDeviceWELNETIX = false;
 			if (myDeviceDetected != null)
 			{
@@ -283,7 +283,6 @@ namespace HID_App
 						if (vp.VendorID == UsbVIDPID[i, 0] && vp.ProductID == UsbVIDPID[i, 1])
 						{
 							vptmp = vp;
-							usbDevNumTemp++;
 							UsbPidOld = vp.ProductID;
 							UsbVidOld = vp.VendorID;
 							isUserDeviceWELNETIX = false;
@@ -306,7 +305,6 @@ namespace HID_App
 							if (usbProbe.GetVIDPID_HidDeviceOfWELNETIX() == 0)
 							{
 								vptmp = vp;
-								usbDevNumTemp++;
 								UsbPidOld = vp.ProductID;
 								UsbVidOld = vp.VendorID;
 								isUserDeviceWELNETIX = true;
@@ -2609,7 +2607,7 @@ namespace HID_App
 			HidD_GetHidGuid(ref HidGuid);
 			List<ExternDevice.HIDD_VIDPID> myDeviceDetected = USBDev.GetDeviceVidPid(WinClassGuid, HidGuid);
 
-			int usbDevNum = 0, usbDevNumTemp = 0;
+			int usbDevNum = 0;
 			if (myDeviceDetected != null)
 			{
 				usbDevNum = myDeviceDetected.Count;
@@ -2618,7 +2616,6 @@ namespace HID_App
 					if (vp.VendorID == UsbVidOld && vp.ProductID == UsbPidOld)
 					{
 						vptmp = vp;
-						usbDevNumTemp++;
 					}
 					else
 					{
